@@ -10,6 +10,8 @@ use warnings;
 use IPC::Open2;
 
 my $exe = shift @ARGV or die "usage: $0 EXE JSON...\n";
+# the Windows paths that the helper builds have backslashes; Mono reads them as '/' with this
+$ENV{MONO_IOMAP} = 'all';
 my $pid = open2(my $from, my $to, 'mono', $exe, 'chrome-extension://EXTENSION_ID_1/');
 binmode $_ for $from, $to;
 $to->autoflush(1);

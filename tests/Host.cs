@@ -26,6 +26,7 @@ sealed class Host : IDisposable
         psi.ArgumentList.Add(EXE);
         foreach (string a in args) psi.ArgumentList.Add(a);
         psi.Environment["HOME"] = Home;
+        psi.Environment["MONO_IOMAP"] = "all";
         psi.Environment.Remove("XDG_DATA_HOME");
         psi.Environment.Remove("XDG_DOWNLOAD_DIR");
         foreach (var e in Env) psi.Environment[e.Key] = e.Value;

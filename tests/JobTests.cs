@@ -111,4 +111,67 @@ public class TrashTests
             Assert.False(res.ContainsKey("i496"));
         }
     }
+
+    // Files under the HOME's Downloads/TVA are checked through the Windows stand-in.
+    static string Put(string dir, string rel)
+    {
+        string f = Path.Combine(dir, rel);
+        Directory.CreateDirectory(Path.GetDirectoryName(f));
+        File.WriteAllText(f, "clip");
+        return f;
+    }
+
+    static string Tva(Host h) => Path.Combine(h.Home, "Downloads", "TVA");
+
+    [Fact]
+    public void RefusesFilesTheRulesProtect()
+    {
+        using (var h = new Host())
+        {
+            string outside = Put(h.Home, "out.mp4");
+            string link = Path.Combine(Directory.CreateDirectory(Tva(h)).FullName, "link.mp4");
+            File.CreateSymbolicLink(link, outside);
+            var res = h.Trash(
+                new { id = "outside", path = outside },
+                new { id = "backup", path = Put(Tva(h), "backup/a.mp4") },
+                new { id = "program", path = Put(Tva(h), "syvidor-app/a.mp4") },
+                new { id = "json", path = Put(Tva(h), "list.json") },
+                new { id = "txt", path = Put(Tva(h), "notes.txt") },
+                new { id = "link", path = link });
+            Assert.Equal("refused_outside_root", res["outside"]);
+            Assert.Equal("refused_protected", res["backup"]);
+            Assert.Equal("refused_protected", res["program"]);
+            Assert.Equal("refused_protected", res["json"]);
+            Assert.Equal("refused_type", res["txt"]);
+            Assert.Equal("refused_not_file", res["link"]);
+        }
+    }
+
+    [Fact]
+    public void RefusesFilesTheBinWouldNotKeep()
+    {
+        using (var h = new Host())
+        {
+            string clip = Put(Tva(h), "a.mp4");
+            h.Env["SYVIDOR_TRASH_SIM"] = "removable";
+            Assert.Equal("refused_drive", h.Trash(new { id = "a", path = clip })["a"]);
+            h.Env["SYVIDOR_TRASH_SIM"] = "maxmb=0";
+            Assert.Equal("too_big", h.Trash(new { id = "a", path = clip })["a"]);
+            Assert.True(File.Exists(clip));
+        }
+    }
+
+    [Fact]
+    public void MovesAGoodFileToTheTrash()
+    {
+        using (var h = new Host())
+        {
+            string clip = Put(Tva(h), "clips/a.mp4");
+            // The reply is not checked: its confirmation reads the Windows Recycle Bin.
+            h.Serve(JsonSerializer.Serialize(new { action = "trash", items = new[] { new { id = "a", path = clip } } }));
+            Assert.False(File.Exists(clip));
+            Assert.Equal("clip", File.ReadAllText(Path.Combine(h.Home, ".local/share/Trash/files/a.mp4")));
+            Assert.Contains("Path=" + clip, File.ReadAllText(Path.Combine(h.Home, ".local/share/Trash/info/a.mp4.trashinfo")));
+        }
+    }
 }
