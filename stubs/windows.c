@@ -7,6 +7,7 @@
 #include <ctype.h>
 #include <errno.h>
 #include <fcntl.h>
+#include <iconv.h>
 #include <limits.h>
 #include <mntent.h>
 #include <stdint.h>
@@ -30,23 +31,25 @@ typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
 #define FOF_ALLOWUNDO 0x40
 #define E_FAIL ((int32_t)0x80004005)
 
+/* iconv from one encoding to another; the bytes written, or -1 */
+static size_t conv(const char *to, const char *from, const void *in, size_t inlen, void *out, size_t cap)
+{
+    iconv_t cd = iconv_open(to, from);
+    char *i = (char *)in, *o = out;
+    size_t left = cap, r = iconv(cd, &i, &inlen, &o, &left);
+    iconv_close(cd);
+    return r == (size_t)-1 ? (size_t)-1 : cap - left;
+}
+
 /* UTF-16 to UTF-8, backslashes read as '/'; stops at the first NUL. Returns what follows it. */
 static const WCHAR *from_w(const WCHAR *w, char *out, size_t cap)
 {
-    size_t n = 0;
-    for (; *w; w++) {
-        uint32_t c = *w;
-        if (c >= 0xD800 && c < 0xDC00 && w[1] >= 0xDC00 && w[1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (*++w - 0xDC00);
-        if (c == '\\') c = '/';
-        if (n + 4 >= cap) continue;
-        if (c < 0x80) out[n++] = (char)c;
-        else if (c < 0x800) { out[n++] = 0xC0 | c >> 6; out[n++] = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { out[n++] = 0xE0 | c >> 12; out[n++] = 0x80 | (c >> 6 & 0x3F); out[n++] = 0x80 | (c & 0x3F); }
-        else { out[n++] = 0xF0 | c >> 18; out[n++] = 0x80 | (c >> 12 & 0x3F); out[n++] = 0x80 | (c >> 6 & 0x3F); out[n++] = 0x80 | (c & 0x3F); }
-    }
-    out[n] = 0;
-    return w + 1;
+    size_t l = 0;
+    while (w[l]) l++;
+    size_t n = conv("UTF-8", "UTF-16LE", w, l * sizeof *w, out, cap - 1);
+    out[n == (size_t)-1 ? 0 : n] = 0;
+    for (char *c = out; *c; c++) if (*c == '\\') *c = '/';
+    return w + l + 1;
 }
 
 /* UTF-8 to UTF-16 into buf (len WCHARs, room for the NUL included). Returns the WCHARs the
@@ -54,18 +57,10 @@ static const WCHAR *from_w(const WCHAR *w, char *out, size_t cap)
 static uint32_t to_w(const char *s, WCHAR *buf, uint32_t len)
 {
     WCHAR tmp[PATH_MAX * 2];
-    uint32_t n = 0;
-    const unsigned char *p = (const unsigned char *)s;
-    while (*p && n + 2 < sizeof tmp / sizeof *tmp) {
-        uint32_t c = *p++;
-        if (c >= 0xF0) { c = (c & 0x07) << 18 | (p[0] & 0x3F) << 12 | (p[1] & 0x3F) << 6 | (p[2] & 0x3F); p += 3; }
-        else if (c >= 0xE0) { c = (c & 0x0F) << 12 | (p[0] & 0x3F) << 6 | (p[1] & 0x3F); p += 2; }
-        else if (c >= 0xC0) { c = (c & 0x1F) << 6 | (p[0] & 0x3F); p += 1; }
-        if (c >= 0x10000) { c -= 0x10000; tmp[n++] = 0xD800 + (c >> 10); tmp[n++] = 0xDC00 + (c & 0x3FF); }
-        else tmp[n++] = (WCHAR)c;
-    }
+    size_t n = conv("UTF-16LE", "UTF-8", s, strlen(s), tmp, sizeof tmp);
+    n = n == (size_t)-1 ? 0 : n / sizeof *tmp;
     if (buf && n < len) { memcpy(buf, tmp, n * sizeof *tmp); buf[n] = 0; }
-    return n;
+    return (uint32_t)n;
 }
 
 /* The mount that holds path (the longest mount point above it): its folder and file-system type. */
