@@ -246,9 +246,9 @@ static class SyvidorTrash
                 r["id"] = Str(it, "id");
                 results.Add(r);
                 string realp;
-                string o2 = TrashOne(it, roots, r, out realp);
-                r["status"] = o2;
-                if (o2 == "moved")
+                string status = TrashOne(it, roots, r, out realp);
+                r["status"] = status;
+                if (status == "moved")
                     moved.Add(new KeyValuePair<Dictionary<string, object>, string>(r, realp));
             }
         }
@@ -508,7 +508,7 @@ static class SyvidorTrash
             try { cap = new DriveInfo(root).TotalSize * 5 / 100; } catch { cap = 0; }
         }
         // SIM "maxmb=N" can only lower the cap, never raise it.
-        if (SIM.StartsWith("maxmb=")) { long v2; if (long.TryParse(SIM.Substring(6), out v2)) cap = Math.Min(cap, v2 * 1024 * 1024); }
+        if (SIM.StartsWith("maxmb=")) { long mb; if (long.TryParse(SIM.Substring(6), out mb)) cap = Math.Min(cap, mb * 1024 * 1024); }
         // Windows SILENTLY hard-deletes (no undo) when one file is bigger than the bin cap.
         if (size > cap) return "too_big";
         return null;
