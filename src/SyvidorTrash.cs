@@ -614,8 +614,8 @@ static class SyvidorTrash
             {
                 object item = items.GetType().InvokeMember("Item", BindingFlags.InvokeMethod, null, items, new object[] { i });
                 if (item == null) continue;
-                string from = Convert.ToString(Ext(item, "System.Recycle.DeletedFrom"));
-                string fn = Convert.ToString(Ext(item, "System.FileName"));
+                string from = Convert.ToString(ExtendedProperty(item, "System.Recycle.DeletedFrom"));
+                string fn = Convert.ToString(ExtendedProperty(item, "System.FileName"));
                 if (string.IsNullOrEmpty(fn))
                     fn = Convert.ToString(item.GetType().InvokeMember("Name", BindingFlags.GetProperty, null, item, null));
                 // Keys are DeletedFrom plus the file name, lowercased, the same form as the paths
@@ -632,7 +632,7 @@ static class SyvidorTrash
         return set;
     }
 
-    static object Ext(object item, string prop)
+    static object ExtendedProperty(object item, string prop)
     {
         try { return item.GetType().InvokeMember("ExtendedProperty", BindingFlags.InvokeMethod, null, item, new object[] { prop }); }
         catch { return null; }
