@@ -494,7 +494,7 @@ static class SyvidorTrash
                         object mc = k.GetValue("MaxCapacity");
                         if (nk is int && (int)nk != 0) forceNuke = true;
                         // MaxCapacity is in MB. For example, 2048 gives 2,147,483,648 bytes.
-                        if (mc is int) cap = (long)(int)mc * 1024L * 1024L;
+                        if (mc is int) cap = (int)mc * 1024L * 1024L;
                     }
                 }
             }
