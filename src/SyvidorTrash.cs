@@ -468,9 +468,9 @@ static class SyvidorTrash
         // Uses the volume mount point holding the file, which can differ from the drive letter
         // root. Falls back to that root if the call fails.
         string root = GetVolumePathNameW(fin, sbv, 300) ? sbv.ToString() : Path.GetPathRoot(fin);
-        uint typ = SIM == "removable" ? 2 : GetDriveTypeW(root);
-        // 3 is DRIVE_FIXED. Every other drive type is refused, and SIM "removable" forces type 2.
-        if (typ != 3) return "ไฟล์อยู่บนไดรฟ์ที่ไม่ใช่ฮาร์ดดิสก์ในเครื่อง (ไดรฟ์แบบนี้ไม่มีถังขยะ)";
+        DriveType typ = SIM == "removable" ? DriveType.Removable : (DriveType)GetDriveTypeW(root);
+        // Every drive type other than Fixed is refused, and SIM "removable" forces Removable.
+        if (typ != DriveType.Fixed) return "ไฟล์อยู่บนไดรฟ์ที่ไม่ใช่ฮาร์ดดิสก์ในเครื่อง (ไดรฟ์แบบนี้ไม่มีถังขยะ)";
         if (PolicyNoRecycle()) return "เครื่องนี้ตั้งให้ลบไฟล์ทันทีไม่ผ่านถังขยะ";
         long cap = -1;
         bool forceNuke = SIM == "nuke";
