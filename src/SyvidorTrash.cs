@@ -23,7 +23,7 @@ static class SyvidorTrash
     };
     const string HOST = "com.syvidor.trash";
     const string VERSION = "1";
-    const string REG = @"Software\Google\Chrome\NativeMessagingHosts\com.syvidor.trash";
+    const string REG = @"Software\Google\Chrome\NativeMessagingHosts\" + HOST;
     const ushort FOF_SILENT = 0x0004, FOF_NOCONFIRMATION = 0x0010, FOF_ALLOWUNDO = 0x0040;
     const ushort FOF_NOERRORUI = 0x0400, FOF_WANTNUKEWARNING = 0x4000;
     /// <summary>
